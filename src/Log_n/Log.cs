@@ -338,7 +338,7 @@ namespace Log_n
                 while (f >= 0)
                 {
                     // Separator, CR and LF are each replaced by '^', so a message always stays on
-                    // one line with a fixed column count. strValue is not passed through this.
+                    // one line with a fixed column count.
                     inStr = inStr.Substring(0, f) + '^' + inStr.Substring(f + 1);
                     f = inStr.IndexOf(c);
                 }
@@ -477,10 +477,11 @@ namespace Log_n
                 }
             }
 
-            // argumentDescr, codeLocationDescr and msg are sanitized only after the optional
-            // prefix columns, just before the fixed columns are written.
+            // argumentDescr, codeLocationDescr, strValue and msg are sanitized only after the
+            // optional prefix columns, just before the fixed columns are written.
             _removeSeparator(ref argumentDescr);
             _removeSeparator(ref codeLocationDescr);
+            _removeSeparator(ref strValue);
             _removeSeparator(ref msg);
 
             try
@@ -637,7 +638,7 @@ namespace Log_n
                 // The new writer is opened whether or not the move worked. If the move failed, the
                 // line count is not reset, so this whole close, delete and move sequence runs
                 // again on every later line until a move succeeds.
-                m_fh = new StreamWriter(m_fName, true, Encoding.GetEncoding(0));
+                m_fh = new StreamWriter(m_fName, true, Encoding.GetEncoding(65001));
 
                 if (okMove)
                 {

@@ -112,10 +112,10 @@ namespace Log_n.Tests
             log2File log = new log2File();
             log.Open(file, 0, log2File.LOGCFG_LOG_ENABLED, -1, -1, ';');
 
-            log.Append(500, -1, "a;b", "l\nc", 1, "s", "m\r\n;x");
+            log.Append(500, -1, "a;b", "l\nc", 1, "s;v", "m\r\n;x");
             log.Close();
 
-            Assert.Equal(new[] { "500;a^b;l^c;1;s;m^^^x" }, File.ReadAllLines(file));
+            Assert.Equal(new[] { "500;a^b;l^c;1;s^v;m^^^x" }, File.ReadAllLines(file));
         }
 
         [Fact]
@@ -126,16 +126,17 @@ namespace Log_n.Tests
             log.Open(file, 0, log2File.LOGCFG_LOG_ENABLED | log2File.LOGCFG_HEADER | log2File.LOGCFG_LIMIT_FILE_SIZE, -1, 3, ';');
 
             for (int i = 0; i < 5; i++)
-                log.Append(500, -1, "arg", "loc", i, "s", "msg " + i);
+                log.Append(500, -1, "arg", "loc", i, "s", "msg è " + i);
             log.Close();
 
             string[] old = File.ReadAllLines(file + "-1.csv", Encoding.UTF8);
             string[] cur = File.ReadAllLines(file, Encoding.UTF8);
             Assert.Equal(3, old.Length);
-            Assert.Equal("500;arg;loc;0;s;msg 0", old[1]);
+            Assert.Equal("500;arg;loc;0;s;msg è 0", old[1]);
             Assert.Equal(4, cur.Length);
             Assert.Equal(old[0], cur[0]);
-            Assert.Equal("500;arg;loc;2;s;msg 2", cur[1]);
+            Assert.Equal("500;arg;loc;2;s;msg è 2", cur[1]);
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(file).Take(3).ToArray());
         }
 
         [Fact]
