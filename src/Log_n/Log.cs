@@ -623,10 +623,9 @@ namespace Log_n
                 bool okMove = false;
                 m_fh.Close();
 
-                File.Delete(m_fNameTmp);
-
                 try
                 {
+                    File.Delete(m_fNameTmp);
                     File.Move(m_fName, m_fNameTmp);
                     okMove = true;
                 }
@@ -637,8 +636,17 @@ namespace Log_n
 
                 // The new writer is opened whether or not the move worked. If the move failed, the
                 // line count is not reset, so this whole close, delete and move sequence runs
-                // again on every later line until a move succeeds.
-                m_fh = new StreamWriter(m_fName, true, Encoding.GetEncoding(65001));
+                // again on every later line until a move succeeds. If the file cannot be reopened,
+                // the log is left closed.
+                try
+                {
+                    m_fh = new StreamWriter(m_fName, true, Encoding.GetEncoding(65001));
+                }
+                catch
+                {
+                    m_fh = null;
+                    return LOG_OPEN_ERROR;
+                }
 
                 if (okMove)
                 {

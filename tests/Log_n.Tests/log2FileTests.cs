@@ -140,6 +140,27 @@ namespace Log_n.Tests
         }
 
         [Fact]
+        public void Append_LimitFileSize_FailedRotationReturnsAnError()
+        {
+            // The backup name cannot be deleted: the lines stay in the current file.
+            string file = Path.Combine(dir, "r.csv");
+            Directory.CreateDirectory(file + "-1.csv");
+            log2File log = new log2File();
+            log.Open(file, 0, log2File.LOGCFG_LOG_ENABLED | log2File.LOGCFG_LIMIT_FILE_SIZE, -1, 1, ';');
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(log2File.LOG_OK, log.Append(500, -1, "arg", "loc", i, "s", "msg"));
+            log.Close();
+            Assert.Equal(3, File.ReadAllLines(file).Length);
+
+            // The log folder is gone: the file cannot be reopened.
+            string sub = Path.Combine(dir, "sub");
+            log.Open(Path.Combine(sub, "r.csv"), 0, log2File.LOGCFG_LOG_ENABLED | log2File.LOGCFG_LIMIT_FILE_SIZE, -1, 1, ';');
+            Directory.Delete(sub, true);
+            Assert.Equal(log2File.LOG_OPEN_ERROR, log.Append(500, -1, "arg", "loc", 1, "s", "msg"));
+            Assert.Equal(log2File.LOG_FILE_NOT_OPEN, log.Append(500, -1, "arg", "loc", 2, "s", "msg"));
+        }
+
+        [Fact]
         public void Open_DeleteOldLogs_RemovesOnlyFilesOlderThanTheDaysToKeep()
         {
             string oldFile = Path.Combine(dir, "old.csv");
