@@ -158,9 +158,8 @@ namespace Log_n
                 return LOG_OK;
 
             // Old logs are deleted before the new file is created, so the file about to be opened
-            // is never a candidate. Every file in the folder whose last write is older than the
-            // cutoff is removed, not only log files, e.g. with 21 days, anything untouched for
-            // more than 21 days.
+            // is never a candidate. Only this log's files whose last write is older than the
+            // cutoff are removed, e.g. with 21 days, those untouched for more than 21 days.
             if ((flags & LOGCFG_DELETE_OLD_LOGS) != 0)
                 deleteOldLogs(fullFileName, m_delOldLogsDays);
 
@@ -602,13 +601,24 @@ namespace Log_n
             if (!d.Exists)
                 return LOG_OK;
 
-            FileInfo[] fInfo = d.GetFiles();
+            // Only this log's files: its base name, then anything, then its extension and any
+            // rotation suffix, e.g. "app*.csv*".
+            FileInfo[] fInfo = d.GetFiles(Path.GetFileNameWithoutExtension(logFilename) + "*" + Path.GetExtension(logFilename) + "*");
 
             foreach (FileInfo f in fInfo)
             {
                 DateTime dt = File.GetLastWriteTime(f.FullName);
                 if (dt < dtSkewAdjusted)
-                    File.Delete(f.FullName);
+                {
+                    try
+                    {
+                        File.Delete(f.FullName);
+                    }
+                    catch
+                    {
+                        // a log that cannot be deleted is left in place
+                    }
+                }
             }
 
             return LOG_OK;

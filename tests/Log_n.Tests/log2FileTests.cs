@@ -161,20 +161,19 @@ namespace Log_n.Tests
         }
 
         [Fact]
-        public void Open_DeleteOldLogs_RemovesOnlyFilesOlderThanTheDaysToKeep()
+        public void Open_DeleteOldLogs_RemovesOnlyLogsOlderThanTheDaysToKeep()
         {
-            string oldFile = Path.Combine(dir, "old.csv");
-            string recentFile = Path.Combine(dir, "recent.csv");
-            File.WriteAllText(oldFile, "old");
-            File.WriteAllText(recentFile, "recent");
-            File.SetLastWriteTime(oldFile, DateTime.Now.AddDays(-3));
-            File.SetLastWriteTime(recentFile, DateTime.Now.AddDays(-1));
+            foreach (string name in new[] { "app_old.csv", "app_recent.csv", "other.csv" })
+                File.WriteAllText(Path.Combine(dir, name), name);
+            File.SetLastWriteTime(Path.Combine(dir, "app_old.csv"), DateTime.Now.AddDays(-3));
+            File.SetLastWriteTime(Path.Combine(dir, "app_recent.csv"), DateTime.Now.AddDays(-1));
+            File.SetLastWriteTime(Path.Combine(dir, "other.csv"), DateTime.Now.AddDays(-3));
 
             log2File log = new log2File();
             log.Open(dir, "app", 0, log2File.LOGCFG_LOG_ENABLED | log2File.LOGCFG_DELETE_OLD_LOGS, 2, -1, ';');
             log.Close();
 
-            Assert.Equal(new[] { "app.csv", "recent.csv" }, fileNames(dir));
+            Assert.Equal(new[] { "app.csv", "app_recent.csv", "other.csv" }, fileNames(dir));
         }
 
         [Fact]
