@@ -70,7 +70,7 @@ namespace Log_n
             {
               pFreq = 1000 / pFreq ;
               pResolutionM = (int) (pFreq & 0xFFFFFFFF) ;
-              pResolutionE = 0;
+              pResolutionE = -3;
             }
 
             return QPT_OK ;
