@@ -244,8 +244,8 @@ namespace Log_n
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(logFilename));
-                // Code page 65001 is UTF-8, and the file is opened for append.
-                m_fh = new StreamWriter(logFilename, true, Encoding.GetEncoding(65001));
+                // The file is opened for append.
+                m_fh = new StreamWriter(logFilename, true, Encoding.UTF8);
             }
             catch
             {
@@ -650,7 +650,7 @@ namespace Log_n
                 // the log is left closed.
                 try
                 {
-                    m_fh = new StreamWriter(m_fName, true, Encoding.GetEncoding(65001));
+                    m_fh = new StreamWriter(m_fName, true, Encoding.UTF8);
                 }
                 catch
                 {
