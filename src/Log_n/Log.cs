@@ -221,12 +221,11 @@ namespace Log_n
                     // in case we have multiple logger threads, we ensure avoiding potential name collision
                     for (int i = 1; i <= 26 && File.Exists(logFilename); i++)
                     {
-                        // When the dated name already exists, up to 26 letter suffixes are tried;
-                        // 'A' is 65, so LOGCFG_AUTO_OFF + i (64 + 1 to 64 + 26) gives 'A' to 'Z',
-                        // e.g. "app_20240101120000_1234A.csv". After 26 tries the last candidate
-                        // is used even if it exists, and since the writer appends, lines then go
-                        // after its content.
-                        logFilename = dirName + "\\" + logAddendum + ((char)((int)LOGCFG_AUTO_OFF + i)).ToString() + filenameExt;
+                        // When the dated name already exists, up to 26 letter suffixes are tried,
+                        // 'A' to 'Z', e.g. "app_20240101120000_1234A.csv". After 26 tries the last
+                        // candidate is used even if it exists, and since the writer appends, lines
+                        // then go after its content.
+                        logFilename = dirName + "\\" + logAddendum + ((char)('A' - 1 + i)).ToString() + filenameExt;
                     }
                 }
             }
