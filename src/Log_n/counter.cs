@@ -135,8 +135,7 @@ namespace Log_n
 
             // The remainder is scaled before the integer division to keep sub-second precision,
             // e.g. 15,000,000 ticks at 10 MHz gives 1 s and 500000 µs.
-            long tmp = counter % pFreq ;
-            long microsec = tmp * 1000000 / pFreq ;
+            long microsec = counter % pFreq * 1000000 / pFreq ;
             pMicrosec = (int)(microsec & 0xFFFFFFFF) ;
             counter /= pFreq ;
 
