@@ -258,8 +258,6 @@ namespace Log_n
 
         private bool printHeader()
         {
-            long fInfoLength;
-
             if ((m_flags & LOGCFG_HEADER) == 0)
                 return true;
 
@@ -267,8 +265,7 @@ namespace Log_n
             // file does not repeat the header row in the middle.
             if ((m_flags & LOGCFG_APPEND_SAME_FILE) != 0)
             {
-                fInfoLength = m_fh.BaseStream.Length;
-                if (fInfoLength > 0)
+                if (m_fh.BaseStream.Length > 0)
                     return true;
             }
 
@@ -522,9 +519,7 @@ namespace Log_n
 
             StringBuilder strMsg = new StringBuilder(string.Format(msgFormatter, vl));
 
-            ret = _Append(level, performanceCounter, argumentDescr, codeLocationDescr, value, strValue, strMsg);
-
-            return ret;
+            return _Append(level, performanceCounter, argumentDescr, codeLocationDescr, value, strValue, strMsg);
         }
 
         private int Dump(uint level, int performanceCounter, string argumentDescr, string codeLocationDescr, int value, string strValue, string pBuffer)
@@ -591,8 +586,7 @@ namespace Log_n
 
         private int deleteOldLogs(string logFilename, int ndaysToKeep)
         {
-            DateTime dtSkewAdjusted = DateTime.Now;
-            dtSkewAdjusted = dtSkewAdjusted.AddDays(ndaysToKeep * -1);
+            DateTime dtCutoff = DateTime.Now.AddDays(-ndaysToKeep);
 
             string logCartella = Path.GetDirectoryName(logFilename);
 
@@ -607,7 +601,7 @@ namespace Log_n
             foreach (FileInfo f in fInfo)
             {
                 DateTime dt = File.GetLastWriteTime(f.FullName);
-                if (dt < dtSkewAdjusted)
+                if (dt < dtCutoff)
                 {
                     try
                     {
@@ -771,11 +765,9 @@ namespace Log_n
                     // The cleared flag is written back to the registry, so logging stays off in
                     // later runs until it is re-enabled there.
                     cfg.flags &= ~ConfigurazioneSql_n.LogCfg_s.LOGCFG_LOG_ENABLED;
-                    object oRV;
-                    oRV = cfg.flags;
                     try
                     {
-                        if (subkey != null) subkey.SetValue("SqlLogFlags", oRV);
+                        if (subkey != null) subkey.SetValue("SqlLogFlags", cfg.flags);
                     }
                     catch
                     {
